@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace Velrinix;
+
+public partial class App : Application;
