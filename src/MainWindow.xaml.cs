@@ -104,9 +104,9 @@ public partial class MainWindow : Window
 		base.OnClosing(e);
 	}
 
-	void OpenSite(object sender, RoutedEventArgs e) => OpenBrowser("https://project.example/ru");
+	void OpenSite(object sender, RoutedEventArgs e) => OpenBrowser(UpdateEngine.Website);
 
-	void OpenRegistration(object sender, RoutedEventArgs e) => OpenBrowser("https://project.example/ru/register");
+	void OpenRegistration(object sender, RoutedEventArgs e) => OpenBrowser(UpdateEngine.Website + "/register");
 
 	void OpenNews(object sender, RoutedEventArgs e)
 	{
@@ -180,6 +180,43 @@ public partial class MainWindow : Window
 	}
 
 	async void Play(object sender, RoutedEventArgs e) => await Run(true);
+
+	async Task Run(bool play)
+	{
+		// While a run goes on, Play starts no second one; without a folder one is asked for.
+		if (operation != null || folder == null && !ChooseFolder())
+			return;
+		
+		var root = folder!;
+		using var run = new CancellationTokenSource();
+		try
+		{
+			// Play on the folder already verified in this run starts the game at once.
+			if (!play || verifiedFolder != root)
+			{
+				operation = run;
+				Status.ToolTip = null;
+				await updater.UpdateAsync(root, new Progress<UpdateProgress>(ShowProgress), run.Token);
+				verifiedFolder = root;
+			}
+			
+			if (play)
+				LaunchGame(root);
+		}
+		catch (OperationCanceledException) when (run.IsCancellationRequested)
+		{
+			Status.Text = "Проверка остановлена.";
+		}
+		catch (Exception ex)
+		{
+			Status.Text = ex.Message;
+			Status.ToolTip = ex.Message;
+		}
+		finally
+		{
+			operation = null;
+		}
+	}
 
 	void LaunchGame(string root)
 	{

@@ -383,29 +383,3 @@ sealed class UpdateEngine
       }
    }
 }
-
-sealed class ReleaseManifest
-{
-   public int Schema { get; set; }
-   public string Archive { get; set; }
-   public long ArchiveSize { get; set; }
-   public ReleaseFile[] Files { get; set; }
-}
-
-struct ReleaseFile
-{
-   public string Path { get; set; }
-   public long Size { get; set; }
-   public string Sha256 { get; set; }
-   public string Compression { get; set; }
-   public long PackedSize { get; set; }
-   public long Offset { get; set; }
-   public string Url { get; set; }
-   public bool Seed { get; set; }
-}
-
-sealed class Envelope
-{
-   public string Payload { get; set; }
-   public string Signature { get; set; }
-}
