@@ -55,6 +55,14 @@ public class UpdateSiteTests(UpdateSiteFixture fixture)
 		return UpdateSite.Publish(client, fixture.Site);
 	}
 
+	// Overwrites bytes of the served archive, as a damaged site would serve them.
+	void Spoil(long offset, byte[] bytes)
+	{
+		using var archive = File.OpenWrite(Path.Combine(fixture.Site, "launcher", "archive.bin"));
+		archive.Position = offset;
+		archive.Write(bytes);
+	}
+
 	Task Update() => engine.UpdateAsync(folder, new Recorder(), CancellationToken.None);
 
 	void AssertInstalled(params string[] paths)
@@ -142,11 +150,7 @@ public class UpdateSiteTests(UpdateSiteFixture fixture)
 		var game = manifest.Files.Single(f => f.Path == "system/L2.exe");
 		var name = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(game.Path + ":" + game.Sha256)));
 		Write(folder, $".velrinix-cache/{name}.download", File.ReadAllBytes(Path.Combine(client, game.Path))[..1000]);
-		using (var archive = File.OpenWrite(Path.Combine(fixture.Site, "launcher", "archive.bin")))
-		{
-			archive.Position = game.Offset;
-			archive.Write(new byte[1000]);
-		}
+		Spoil(game.Offset, new byte[1000]);
 
 		await Update();
 
@@ -186,11 +190,7 @@ public class UpdateSiteTests(UpdateSiteFixture fixture)
 
 		// A spoiled byte fails the hash, and the partial download goes too.
 		UpdateSite.WriteManifest(fixture.Site, manifest);
-		using (var archive = File.OpenWrite(Path.Combine(fixture.Site, "launcher", "archive.bin")))
-		{
-			archive.Position = manifest.Files[0].Offset + 10;
-			archive.WriteByte((byte)~File.ReadAllBytes(Path.Combine(client, "data", "deep", "map.bin"))[10]);
-		}
+		Spoil(manifest.Files[0].Offset + 10, [(byte)~File.ReadAllBytes(Path.Combine(client, "data", "deep", "map.bin"))[10]]);
 		await AssertRefused<InvalidDataException>("Контрольная сумма файла не совпала: data/deep/map.bin");
 
 		var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
