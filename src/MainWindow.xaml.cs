@@ -75,7 +75,7 @@ public partial class MainWindow : Window
 			if (posts.Count > 0)
 				News.ItemsSource = posts;
 		}
-		catch (Exception ex) when (ex is HttpRequestException or IOException or JsonException or OperationCanceledException)
+		catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidDataException or JsonException or OperationCanceledException)
 		{
 		}
 	}
